@@ -23,13 +23,12 @@ namespace SyveTia.InstallerHelper.FormatsLegacy.Tests
 			Directory.Delete(installPath, true);
 		}
 
-		private string WritePackage(string path)
+		private void WritePackage(string path)
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(path));
 			using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
 			using (StreamWriter writer = new StreamWriter(zip.CreateEntry("sub/a.txt").Open()))
 				writer.Write("a");
-			return path;
 		}
 
 		private void Run(string arguments)
