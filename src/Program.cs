@@ -164,7 +164,7 @@ namespace SyveTia.InstallerHelper.FormatsLegacy
 			{
 				if (Directory.Exists(sourceDirectoryPath))
 				{
-					DirectoryInfo directoryInfo = new System.IO.DirectoryInfo(sourceDirectoryPath);
+					DirectoryInfo directoryInfo = new DirectoryInfo(sourceDirectoryPath);
 					FileInfo[] filesInDirectory = directoryInfo.GetFiles();
 
 					// Each file is caught on its own, so one bad package does not stop the rest.
@@ -190,7 +190,7 @@ namespace SyveTia.InstallerHelper.FormatsLegacy
 			{
 				if (Directory.Exists(sourceDirectoryPath))
 				{
-					DirectoryInfo directoryInfo = new System.IO.DirectoryInfo(sourceDirectoryPath);
+					DirectoryInfo directoryInfo = new DirectoryInfo(sourceDirectoryPath);
 					FileInfo[] filesInDirectory = directoryInfo.GetFiles();
 
 					foreach (FileInfo file in filesInDirectory)
